@@ -30,6 +30,14 @@ public record Manifest(string BaseUrl, string Server, List<ManifestFile> Files,
     }
 }
 
+/// <summary>One file of the manifest: "game/..." or "profile/...", with its size and sha256.</summary>
+public record ManifestFile(string Path, long Size, string Sha256, string? Os = null,
+                           bool Mutable = false, bool KeepExisting = false, bool Executable = false)
+{
+    /// <summary>No OS given, or linux: the file belongs to this platform.</summary>
+    public bool ForThisOs => string.IsNullOrEmpty(Os) || Os.Equals("linux", StringComparison.OrdinalIgnoreCase);
+}
+
 /// <summary>What a sync would do. Pure diff, no side effects.</summary>
 public record SyncPlan(Manifest Manifest, List<ManifestFile> Needed,
                        Dictionary<string, string> InstalledNow,

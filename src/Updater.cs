@@ -32,7 +32,7 @@ public class Updater
 
     // --- Manifest ---
 
-    public async Task<Manifest> FetchManifest(CancellationToken ct)
+    public async Task<Manifest> FetchManifest(CancellationToken ct = default)
     {
         var json = await Net.Http.GetByteArrayAsync(ManifestUrl, ct);
         // The null-forgiving operator only silences the compiler; the null case is still handled
@@ -75,7 +75,7 @@ public class Updater
         return full;
     }
 
-    public static async Task<string> Sha256(string file, CancellationToken ct)
+    public static async Task<string> Sha256(string file, CancellationToken ct = default)
     {
         await using var fs = File.OpenRead(file);
         var hash = await SHA256.HashDataAsync(fs, ct);
@@ -166,7 +166,7 @@ public class Updater
 
     // --- Сравнение: что скачивать и что удалять ---
 
-    public async Task<SyncPlan> Plan(Manifest m, CancellationToken ct)
+    public async Task<SyncPlan> Plan(Manifest m, CancellationToken ct = default)
     {
         var previous = LoadState();
         var installedNow = new Dictionary<string, string>(StringComparer.Ordinal);
@@ -226,7 +226,7 @@ public class Updater
 
     // --- Applying plan ---
 
-    public async Task Apply(SyncPlan plan, IProgress<double>? progress, CancellationToken ct)
+    public async Task Apply(SyncPlan plan, IProgress<double>? progress = null, CancellationToken ct = default)
     {
         // At least 1 so the progress division never divides by zero when nothing is downloaded.
         long total = Math.Max(1, plan.DownloadBytes);
@@ -283,7 +283,7 @@ public class Updater
     // --- Updating the launcher itself ---
     // The same size cap and sha256 check as gameplay files, for a new launcher build
 
-    public async Task DownloadRelease(LinuxRelease release, string dest, IProgress<double>? progress, CancellationToken ct)
+    public async Task DownloadRelease(LinuxRelease release, string dest, IProgress<double>? progress, CancellationToken ct = default)
     {
         long total = Math.Max(1, release.Size);
         long done = 0;

@@ -8,7 +8,6 @@ using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
-using PriveRex.Linux.Services;
 
 namespace PriveRex.Linux;
 
@@ -164,7 +163,7 @@ public partial class MainWindow : Window
                 StatusCount.Text = _server.Players.ToString();
                 StatusCount.IsVisible = true;
                 break;
-            case ServerState.Offline:
+            case ServerState.Unknown:
                 Dot.Fill = DotOffline;
                 DotHalo.IsVisible = false;
                 StatusLabel.Text = L.T("serverOffline");
@@ -172,7 +171,7 @@ public partial class MainWindow : Window
                 StatusCount.Text = "0";
                 StatusCount.IsVisible = true;
                 break;
-            // Any state other than Online or Offline is shown as unreachable, with no player
+            // Any state other than Online or Unknown is shown as unreachable, with no player
             // count.
             default:
                 Dot.Fill = DotUnreachable;
@@ -194,3 +193,12 @@ public partial class MainWindow : Window
         SetSecondary(RemoveButton, RemoveText, L.T("removeAll"), Idle);
     }
 }
+
+/// <summary>What the launcher keeps between runs (settings.json).</summary>
+public record Settings(string? GameDir, long SeenNewsTs, bool FeedbackPending, int PlayMinutes);
+
+public enum UiState { NotInstalled, Checking, NeedFolder, Play, Update, Updating, Launching, GameRunning, Closing, Retry }
+
+public enum Page { Main, Settings, Mods, News, Feedback, Thanks, Confirm }
+
+public enum FbMode { First, Uninstall }

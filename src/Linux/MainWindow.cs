@@ -458,7 +458,7 @@ public partial class MainWindow : Window
         bool active = IsActive;
         // While the game is launching, running or closing, an unfocused window renders no frames
         // at all.
-        if (!active && _state is UiState.Launching or UiState.Running or UiState.Closing) return;
+        if (!active && _state is UiState.Launching or UiState.GameRunning or UiState.Closing) return;
         // Throttles rendering to the active or inactive frame rate. The 2 ms slack keeps a timer
         // tick that lands slightly early from skipping a frame. For example, at 30 fps the minimum
         // gap becomes 1/30 − 0.002 ≈ 0.0313 s.

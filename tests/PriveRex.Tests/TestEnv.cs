@@ -1,0 +1,44 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Runtime.CompilerServices;
+using Avalonia;
+using Avalonia.Headless;
+using PriveRex.Linux;
+
+[assembly: AvaloniaTestApplication(typeof(PriveRex.Tests.TestEnv))]
+
+namespace PriveRex.Tests;
+
+/// <summary>
+/// Runs before any test: a throwaway home, and the LANDETO_* settings pointed at a local port,
+/// which tests of the site's answers (collection "Site") listen on one at a time.
+/// </summary>
+public static class TestEnv
+{
+    public static readonly string Home = Path.Combine(Path.GetTempPath(), "priverex-tests-" + Environment.ProcessId);
+    public static int Port { get; private set; }
+    public static string Base => $"http://127.0.0.1:{Port}";
+
+    [ModuleInitializer]
+    public static void Init()
+    {
+        var l = new TcpListener(IPAddress.Loopback, 0);
+        l.Start();
+        Port = ((IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        Directory.CreateDirectory(Home);
+        Environment.SetEnvironmentVariable("HOME", Home);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Home, ".local", "share"));
+        Environment.SetEnvironmentVariable("XDG_CACHE_HOME", Path.Combine(Home, ".cache"));
+        Environment.SetEnvironmentVariable("XDG_RUNTIME_DIR", null);
+        Environment.SetEnvironmentVariable("APPIMAGE", null);
+        Environment.SetEnvironmentVariable("LANDETO_MANIFEST", Base + "/launcher/manifest.json");
+        Environment.SetEnvironmentVariable("LANDETO_STATUS", Base + "/api/status");
+        Environment.SetEnvironmentVariable("LANDETO_RELEASE", Base + "/launcher/linux.json");
+        Environment.SetEnvironmentVariable("LANDETO_SITE", Base);
+    }
+
+    public static AppBuilder BuildAvaloniaApp()
+        => AppBuilder.Configure<App>().UseSkia()
+            .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
+}
