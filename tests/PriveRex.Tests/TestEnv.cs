@@ -35,7 +35,7 @@ public static class TestEnv
         Environment.SetEnvironmentVariable("LANDETO_MANIFEST", Base + "/launcher/manifest.json");
         Environment.SetEnvironmentVariable("LANDETO_STATUS", Base + "/api/status");
         Environment.SetEnvironmentVariable("LANDETO_RELEASE", Base + "/launcher/linux.json");
-        Environment.SetEnvironmentVariable("LANDETO_SITE", Base);
+        Environment.SetEnvironmentVariable("LANDETO_SITE", Base + "/");
     }
 
     public static AppBuilder BuildAvaloniaApp()
