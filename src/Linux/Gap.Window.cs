@@ -15,7 +15,7 @@ public partial class MainWindow
     private static IBrush Fade(IBrush brush, bool busy) => brush;
     private bool Idle => _state is UiState.NotInstalled or UiState.NeedFolder or UiState.Play or UiState.Update or UiState.Retry;
     private void UpdateChrome() { }
-    private void SetPage(Page page) { _page = page; }
+    private void SetPage(Page page) { _page = page; if (page == Page.News) RenderNews(); if (page == Page.Mods) RenderModsList(); }
     private void UpdateFolderText() { }
     private static void OpenUrl(string target) { }
     private void RenderBackdrop() { }

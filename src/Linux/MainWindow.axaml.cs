@@ -5,8 +5,10 @@ using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
 using Avalonia;
+using Avalonia.Animation;
 using Avalonia.Controls;
 using Avalonia.Input;
+using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
@@ -443,6 +445,126 @@ public partial class MainWindow : Window
         SaveSettings();
         UpdateFolderText();
         return true;
+    }
+
+    /// <summary>
+    /// Fills the mods page: the required mods with a lock, then the optional
+    /// ones with a switch, the count, and how many mods the list leaves out.
+    /// </summary>
+    private void RenderModsList()
+    {
+        ModsList.Children.Clear();
+        TextBlock Line(string text, IBrush brush) => new()
+        {
+            Text = text, FontFamily = new FontFamily(UiFont), FontSize = SecondaryTextSize, Foreground = brush,
+            TextWrapping = TextWrapping.Wrap,
+        };
+        if (_manifest is null || _updater is null)
+        {
+            ModsList.Children.Add(Line(L.T("modsUnavailable"), Muted));
+            return;
+        }
+        var mods = _manifest.ModsForThisOs.ToList();
+        var listed = mods.Where(m => m.IsListed).ToList();
+        ModsList.Children.Add(new TextBlock
+        {
+            Text = L.ModsCount(listed.Count), FontFamily = new FontFamily(UiFont), FontSize = SecondaryTextSize,
+            Foreground = Muted, Margin = new Thickness(0, 0, 0, GroupGap),
+        });
+        bool first = true;
+        foreach (bool required in new[] { true, false })
+        {
+            var group = listed.Where(m => m.Required == required).ToList();
+            if (group.Count == 0) continue;
+            if (!first)
+                ModsList.Children.Add(new Border { Height = 1, Background = GroupLine, Margin = new Thickness(0, GroupGap) });
+            first = false;
+            for (int i = 0; i < group.Count; i++)
+            {
+                if (i > 0) ModsList.Children.Add(new Border { Height = 1, Background = RowLine });
+                ModsList.Children.Add(ModRow(group[i]));
+            }
+        }
+        int hidden = mods.Count - listed.Count;
+        if (hidden > 0)
+        {
+            var more = Line(L.F("modsHidden", hidden), Muted);
+            more.Margin = new Thickness(0, GroupGap, 0, 0);
+            ModsList.Children.Add(more);
+        }
+    }
+
+    /// <summary>One mod: its name and description, and on the right a lock
+    /// (required) or a switch showing whether it is enabled.</summary>
+    private Control ModRow(ModInfo mod)
+    {
+        var row = new DockPanel { Margin = new Thickness(0, 10) };
+        var text = new StackPanel { Spacing = 2, MaxWidth = DescriptionWidth, HorizontalAlignment = HorizontalAlignment.Left };
+        text.Children.Add(new TextBlock
+        {
+            Text = mod.Name, FontFamily = new FontFamily(UiFont), FontSize = SecondaryTextSize,
+            FontWeight = FontWeight.SemiBold, Foreground = TextBrush,
+        });
+        if (mod.Description != "")
+            text.Children.Add(new TextBlock
+            {
+                Text = mod.Description, FontFamily = new FontFamily(UiFont), FontSize = SecondaryTextSize,
+                Foreground = Muted, TextWrapping = TextWrapping.Wrap,
+            });
+
+        Control mark;
+        if (mod.Required)
+        {
+            // A padlock: the shackle over the body.
+            mark = new Avalonia.Controls.Shapes.Path
+            {
+                Data = Geometry.Parse("M2,7 H12 V15 H2 Z M4,7 V5 A3,3 0 0 1 10,5 V7 H8.5 V5 A1.5,1.5 0 0 0 5.5,5 V7 Z"),
+                Fill = LockGreen, Width = 14, Height = 16,
+            };
+        }
+        else
+        {
+            bool on = _updater!.IsModEnabled(_manifest!, mod.Path);
+            double KnobLeft(bool isOn) => isOn ? ToggleWidth - KnobSize - KnobInset : KnobInset;
+            var knob = new Border
+            {
+                Width = KnobSize, Height = KnobSize, CornerRadius = new CornerRadius(KnobSize / 2),
+                Background = TextBrush, HorizontalAlignment = HorizontalAlignment.Left,
+                VerticalAlignment = VerticalAlignment.Center,
+                Margin = new Thickness(KnobLeft(on), 0, 0, 0),
+                Transitions = new Transitions
+                {
+                    new ThicknessTransition { Property = MarginProperty, Duration = ToggleDuration },
+                },
+            };
+            // Outside Idle the switch is faded and takes no taps; SetState redraws the list.
+            var sw = new Border
+            {
+                Width = ToggleWidth, Height = ToggleHeight, CornerRadius = new CornerRadius(ToggleHeight / 2),
+                Background = Fade(on ? Accent : ToggleOff, !Idle), Child = knob,
+                Cursor = Idle ? new Cursor(StandardCursorType.Hand) : null,
+            };
+            sw.Tapped += async (_, _) =>
+            {
+                if (!Idle) return;
+                bool want = !on;
+                // A mod with a warning is switched on only once the player confirms it.
+                if (want && mod.Warning is { } warning &&
+                    !await ConfirmDialog.AskAsync(this, L.T("enableTitle"), warning, L.T("enableYes"), L.T("enableCancel")))
+                    return;
+                if (!ToggleMod(mod.Path, want)) return;
+                on = want;
+                sw.Background = on ? Accent : ToggleOff;
+                knob.Margin = new Thickness(KnobLeft(on), 0, 0, 0);
+            };
+            mark = sw;
+        }
+        mark.VerticalAlignment = VerticalAlignment.Center;
+        mark.Margin = new Thickness(16, 0, 0, 0);
+        DockPanel.SetDock(mark, Dock.Right);
+        row.Children.Add(mark);
+        row.Children.Add(text);
+        return row;
     }
 
     /// <returns>true = состояние переключено; false = состояние не менялось

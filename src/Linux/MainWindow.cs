@@ -568,6 +568,79 @@ public partial class MainWindow : Window
         if (_page == Page.News && changed) RenderNews();
     }
 
+    /// <summary>
+    /// Fills the popup with the post, or with the loading / none / failed
+    /// message alone; the bitmaps of the previous rendering are disposed.
+    /// </summary>
+    private void RenderNews()
+    {
+        NewsContent.Children.Clear();
+        foreach (Bitmap old in _newsBitmaps) old.Dispose();
+        _newsBitmaps.Clear();
+        void Add(Control c, double gap = 10) { c.Margin = new Thickness(0, 0, 0, gap); NewsContent.Children.Add(c); }
+        TextBlock Plain(string text, IBrush brush) => new()
+        {
+            Text = text, FontFamily = new FontFamily(UiFont), FontSize = 13, Foreground = brush, TextWrapping = TextWrapping.Wrap,
+        };
+        if (_newsMsg is not null || _news is null)
+        {
+            Add(Plain(_newsMsg ?? "", Muted));
+            return;
+        }
+        Add(Plain(NewsClient.FormatDate(_news.Ts), Muted), 14);
+        foreach (NewsBlock b in _news.Blocks)
+        {
+            List<NewsRun> runs = b.Runs ?? new();
+            switch (b.Type)
+            {
+                case "h": Add(NewsText(runs, 20, true, TextBrush, b.Align)); break;
+                case "sh": Add(NewsText(runs, 16, true, TextBrush, b.Align)); break;
+                case "p":
+                    // A paragraph of blanks only would leave an empty gap.
+                    if (HasText(runs)) Add(NewsText(runs, 14, false, NewsBodyBrush, b.Align));
+                    break;
+                case "ul":
+                case "ol":
+                    var list = new StackPanel { Spacing = 4 };
+                    int n = 0;
+                    foreach (List<NewsRun> item in b.Items ?? new())
+                    {
+                        n++;
+                        var row = new DockPanel();
+                        var mark = new TextBlock
+                        {
+                            Text = b.Type == "ul" ? "•" : n + ".", FontFamily = new FontFamily(UiFont), FontSize = 14,
+                            LineHeight = 21, Foreground = NewsBodyBrush, MinWidth = 22,
+                        };
+                        DockPanel.SetDock(mark, Dock.Left);
+                        row.Children.Add(mark);
+                        row.Children.Add(NewsText(item, 14, false, NewsBodyBrush, ""));
+                        list.Children.Add(row);
+                    }
+                    Add(list);
+                    break;
+                case "hr": Add(new Border { Height = 1, Background = NewsRule }, 12); break;
+                case "img":
+                    if (b.Image is null) break;
+                    Bitmap bmp;
+                    // An image that does not decode is left out rather than failing the whole post.
+                    try { using var ms = new MemoryStream(b.Image); bmp = new Bitmap(ms); }
+                    catch { break; }
+                    _newsBitmaps.Add(bmp);
+                    // The post's width (or the full content width) is capped at the content width;
+                    // the height follows the picture's proportions.
+                    Add(new Image
+                    {
+                        Source = bmp, Stretch = Stretch.Uniform,
+                        Width = Math.Min(b.Width > 0 ? b.Width : NewsContentWidth, NewsContentWidth),
+                        HorizontalAlignment = b.Align == "center" ? HorizontalAlignment.Center
+                            : b.Align == "right" ? HorizontalAlignment.Right : HorizontalAlignment.Left,
+                    });
+                    break;
+            }
+        }
+    }
+
     private static TextDecorationCollection? Decorations(bool underline, bool strike)
     {
         if (!underline && !strike) return null;
