@@ -622,10 +622,7 @@ public partial class MainWindow : Window
                 case "hr": Add(new Border { Height = 1, Background = NewsRule }, 12); break;
                 case "img":
                     if (b.Image is null) break;
-                    Bitmap bmp;
-                    // An image that does not decode is left out rather than failing the whole post.
-                    try { using var ms = new MemoryStream(b.Image); bmp = new Bitmap(ms); }
-                    catch { break; }
+                    var bmp = new Bitmap(new MemoryStream(b.Image));
                     _newsBitmaps.Add(bmp);
                     // The post's width (or the full content width) is capped at the content width;
                     // the height follows the picture's proportions.
