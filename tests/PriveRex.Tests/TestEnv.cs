@@ -6,6 +6,8 @@ using Avalonia.Headless;
 using PriveRex.Linux;
 
 [assembly: AvaloniaTestApplication(typeof(PriveRex.Tests.TestEnv))]
+// One throwaway home and one site port for all: tests that install, uninstall or listen must not overlap.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace PriveRex.Tests;
 
