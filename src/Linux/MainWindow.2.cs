@@ -192,6 +192,112 @@ public partial class MainWindow : Window
         _confirmTimer?.Stop();
         SetSecondary(RemoveButton, RemoveText, L.T("removeAll"), Idle);
     }
+
+    // --- Buttons and texts ---------------------------------------------------
+
+    /// <summary>
+    /// Paints the main button: the accent fill that takes taps, dimmed and without taps while
+    /// something runs, a ButtonWidth-wide progress track without a label, and the CloseRed
+    /// palette of the close-the-game button.
+    /// </summary>
+    private void SetPrimary(string label, bool primary = false, bool working = false, double? progress = null, bool diag = false)
+    {
+        bool bar = progress is not null;
+        Primary.Classes.Set("active", primary && !bar);
+        Primary.Classes.Set("primary", primary);
+        Primary.Classes.Set("busy", working);
+        Primary.Classes.Set("closestyle", diag);
+        IBrush fill = diag ? CloseRed : Accent;
+        Primary.Width = bar ? ButtonWidth : double.NaN;
+        Primary.Background = bar ? AccentDim : primary ? fill : Fade(fill, true);
+        PrimaryLabel.Text = label;
+        PrimaryLabel.IsVisible = !bar;
+        PrimaryLabel.Foreground = primary ? (diag ? Brushes.White : AccentText) : Fade(TextBrush, true);
+        PrimaryFill.IsVisible = bar;
+        if (progress is { } f) SetProgress(f);
+    }
+
+    private void SetProgress(double fraction)
+        => PrimaryFill.Width = ButtonWidth * Math.Clamp(fraction, 0, 1);
+
+    /// <summary>
+    /// The outlined secondary button. An inactive one is faded and takes no taps; confirm paints
+    /// the label in the error colour (the second step of "remove all").
+    /// </summary>
+    private static void SetSecondary(Border button, StackPanel text, string label, bool active = true, bool confirm = false)
+    {
+        button.Classes.Set("active", active);
+        button.Classes.Set("secondary", true);
+        button.Background = Brushes.Transparent;
+        button.BorderBrush = Fade(GroupLine, !active);
+        SetButtonText(text, label, Fade(confirm ? ErrorBrush : TextBrush, !active), SecondaryTextSize);
+    }
+
+    private static void SetSpaced(TextBlock text, string value, string font, double size, FontWeight weight,
+        IBrush brush, double letterSpacing, double lineHeight = double.NaN)
+    {
+        text.Text = value;
+        text.FontFamily = new FontFamily(font);
+        text.FontSize = size;
+        text.FontWeight = weight;
+        text.Foreground = brush;
+        text.LetterSpacing = letterSpacing;
+        text.LineHeight = lineHeight;
+    }
+
+    /// <summary>Puts one centred label into a button's text panel.</summary>
+    private static void SetButtonText(StackPanel panel, string label, IBrush brush, double size)
+    {
+        panel.HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Center;
+        panel.VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center;
+        panel.Children.Clear();
+        panel.Children.Add(new TextBlock
+        {
+            Text = label, Foreground = brush, FontSize = size, FontFamily = new FontFamily(UiFont),
+            TextAlignment = TextAlignment.Center,
+        });
+    }
+
+    private static bool IsButtonActive(Border button) => button.Classes.Contains("active");
+
+    /// <summary>The same colour at half its opacity while busy.</summary>
+    private static IBrush Fade(IBrush brush, bool busy)
+        => busy && brush is ISolidColorBrush s ? new SolidColorBrush(s.Color, s.Opacity * 0.5) : brush;
+
+    // --- Pages -----------------------------------------------------------------
+
+    /// <summary>Nothing runs: the states in which the player may change things.</summary>
+    private bool Idle => _state is UiState.NotInstalled or UiState.NeedFolder or UiState.Play
+        or UiState.Update or UiState.Retry;
+
+    /// <summary>
+    /// The main page (and the news popup over it) shows its links, every other page the way
+    /// back; the ping line shows only while a ping is held on the main page.
+    /// </summary>
+    private void UpdateChrome()
+    {
+        bool main = _page is Page.Main or Page.News;
+        PingLine.IsVisible = main && _pingMs is not null;
+        SettingsLink.IsVisible = ModsLink.IsVisible = NewsLink.IsVisible = main;
+        SiteLink.IsVisible = StatsLink.IsVisible = main;
+        BackLink.IsVisible = !main;
+    }
+
+    private void SetPage(Page page)
+    {
+        // Leaving the news popup counts as having seen the post.
+        if (_page == Page.News && page != Page.News) MarkNewsSeen();
+        _page = page;
+        // The news is a popup: the main page stays under it.
+        MainPage.IsVisible = page is Page.Main or Page.News;
+        SettingsPage.IsVisible = page == Page.Settings;
+        ModsPage.IsVisible = page == Page.Mods;
+        NewsPage.IsVisible = page == Page.News;
+        ApplyFeedbackPage();
+        if (page == Page.News) RenderNews();
+        if (page == Page.Mods) RenderModsList();
+        UpdateChrome();
+    }
 }
 
 /// <summary>What the launcher keeps between runs (settings.json).</summary>

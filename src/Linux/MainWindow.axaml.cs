@@ -445,6 +445,11 @@ public partial class MainWindow : Window
         return true;
     }
 
+    private void UpdateFolderText() => FolderPath.Text = _settings.GameDir ?? L.T("noFolder");
+
+    /// <summary>Opens a web address or a folder with the desktop's handler.</summary>
+    private static void OpenUrl(string target) => Spawn.Detached("xdg-open", target);
+
     /// <returns>true = состояние переключено; false = состояние не менялось
     /// (чекбокс встаёт обратно).</returns>
     private bool ToggleMod(string path, bool enable)

@@ -397,6 +397,27 @@ public partial class MainWindow : Window
         !string.IsNullOrEmpty(Environment.GetEnvironmentVariable("LANDETO_INSTANCE"));
 
     /// <summary>
+    /// Lays the dark vignette between the fire and the content, over the whole window: darkest
+    /// behind the centred content, so the text stays readable over the fire.
+    /// </summary>
+    private void RenderBackdrop()
+    {
+        var radius = new RelativeScalar(0.7, RelativeUnit.Relative);
+        Backdrop.Width = ClientSize.Width;
+        Backdrop.Height = ClientSize.Height;
+        Backdrop.Background = new RadialGradientBrush
+        {
+            RadiusX = radius, RadiusY = radius,
+            GradientStops =
+            {
+                new GradientStop(Color.FromArgb(230, 0, 0, 0), 0),
+                new GradientStop(Color.FromArgb(150, 0, 0, 0), 0.6),
+                new GradientStop(Color.FromArgb(40, 0, 0, 0), 1),
+            },
+        };
+    }
+
+    /// <summary>
     /// The fire state is seeded from the stamp file, so reopening soon after
     /// a close starts hot; an unlit fire falls back to a black background.
     /// </summary>
