@@ -69,7 +69,7 @@ public class NewsAndModsTests
              new("profile/BepInEx/plugins/Opt.dll", "Optional one", "Extra"),
              new("profile/BepInEx/plugins/Warn.dll", "Warned one", Warning: "Risky")]);
         var u = new Updater(Path.Combine(root, "game"), profile);
-        var w = new MainWindow(false) { Height = 2000 };
+        var w = new MainWindow(false);
         w.Show();
         Set(w, "_manifest", m);
         Set(w, "_updater", u);
