@@ -14,7 +14,7 @@ home=$tmp/home
 # The launcher, published and packed as the AppImage a player downloads; the site stand-in built.
 debug=()
 [ "${DEBUG:-0}" = 1 ] && debug=(-p:DebugBase="$base")
-dotnet publish "$root/src" -c Release -o "$tmp/publish" "${debug[@]}"
+dotnet publish "$root/src" -c Release --use-current-runtime --self-contained false -o "$tmp/publish" "${debug[@]}"
 mkdir -p "$home/Downloads"
 bash "$root/stubs/appimage/make-appimage.sh" "$tmp/publish" "$home/Downloads/PriveRex.AppImage"
 dotnet build "$root/stubs/Site" -o "$tmp/site" >"$tmp/site-build.log"
