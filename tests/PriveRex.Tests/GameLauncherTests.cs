@@ -6,18 +6,11 @@ namespace PriveRex.Tests;
 [Collection("Site")]
 public class GameLauncherTests
 {
-    static string Stubs()
-    {
-        var dir = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!Directory.Exists(Path.Combine(dir!.FullName, "stubs"))) dir = dir.Parent;
-        return Path.Combine(dir.FullName, "stubs", "steam");
-    }
-
     static string Copy(string name, string dir)
     {
         Directory.CreateDirectory(dir);
         var to = Path.Combine(dir, name);
-        File.Copy(Path.Combine(Stubs(), name), to, true);
+        File.Copy(TestEnv.Stubs("steam", name), to, true);
         Updater.MakeExecutable(to);
         return to;
     }

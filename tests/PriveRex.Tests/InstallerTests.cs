@@ -15,13 +15,11 @@ public class InstallerTests
     // Packs a folder holding only a `PriveRex` script with stubs/appimage/make-appimage.sh.
     static string MakeAppImage(string output, string tag)
     {
-        string repo = AppContext.BaseDirectory;
-        while (!Directory.Exists(Path.Combine(repo, "stubs"))) repo = Path.GetDirectoryName(repo)!;
         string pub = Path.Combine(Work, "pub-" + tag);
         Directory.CreateDirectory(pub);
         File.WriteAllText(Path.Combine(pub, "PriveRex"), $"#!/bin/sh\n# {tag}\necho \"$* $APPIMAGE\" >> '{Log}'\n");
         Updater.MakeExecutable(Path.Combine(pub, "PriveRex"));
-        using var p = Process.Start("sh", [Path.Combine(repo, "stubs/appimage/make-appimage.sh"), pub, output]);
+        using var p = Process.Start("sh", [TestEnv.Stubs("appimage", "make-appimage.sh"), pub, output]);
         p.WaitForExit();
         Assert.Equal(0, p.ExitCode);
         return output;

@@ -11,13 +11,11 @@ public class SiteTests
     [Fact]
     public async Task CheckJobAgainstSiteStandIn()
     {
-        var root = AppContext.BaseDirectory;
-        while (!Directory.Exists(Path.Combine(root, "stubs"))) root = Path.GetDirectoryName(root)!;
-        var dll = new DirectoryInfo(Path.Combine(root, "stubs", "Site", "bin"))
+        var dll = new DirectoryInfo(TestEnv.Stubs("Site", "bin"))
             .GetFiles("Site.dll", SearchOption.AllDirectories).MaxBy(f => f.LastWriteTimeUtc)!.FullName;
         var tmp = Directory.CreateTempSubdirectory("site-test-").FullName;
         var data = Path.Combine(tmp, "data");
-        Copy(Path.Combine(root, "stubs", "Site", "data"), data);
+        Copy(TestEnv.Stubs("Site", "data"), data);
         var site = Process.Start(new ProcessStartInfo("dotnet") { ArgumentList = { dll, data, TestEnv.Port.ToString() }, RedirectStandardOutput = true })!;
         try
         {

@@ -21,6 +21,14 @@ public static class TestEnv
     public static int Port { get; private set; }
     public static string Base => $"http://127.0.0.1:{Port}";
 
+    /// <summary>The repository's stubs/ folder, found above the test's output folder.</summary>
+    public static string Stubs(params string[] parts)
+    {
+        string dir = AppContext.BaseDirectory;
+        while (!Directory.Exists(Path.Combine(dir, "stubs"))) dir = Path.GetDirectoryName(dir)!;
+        return Path.Combine([dir, "stubs", .. parts]);
+    }
+
     [ModuleInitializer]
     public static void Init()
     {
