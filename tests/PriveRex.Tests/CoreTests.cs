@@ -1,7 +1,7 @@
 namespace PriveRex.Tests;
 
 /// <summary>The rules the jobs rest on: the manifest's platform split and mod rules, the save
-/// guard, the endpoint settings, trusted addresses, plurals and news links.</summary>
+/// guard, the endpoint settings, trusted addresses, plurals, news links and finding Valheim.</summary>
 public class CoreTests
 {
     private static ManifestFile F(string path, string? os = null) => new(path, 1, "00", os);
@@ -70,5 +70,33 @@ public class CoreTests
             NewsLinks.Split("см. https://a.b/c?d=1). Ещё"));
         Assert.Equal([("без ссылок", null)], NewsLinks.Split("без ссылок"));
         Assert.Empty(NewsLinks.Split(""));
+    }
+
+    [Fact]
+    public void FindValheimLooksInEveryLibraryForTheExecutable()
+    {
+        string steam = Path.Combine(TestEnv.Home, ".local", "share", "Steam"), lib = Path.Combine(TestEnv.Home, "library2");
+        string mainGame = Path.Combine(steam, "steamapps", "common", "Valheim"), game = Path.Combine(lib, "steamapps", "common", "Valheim");
+        try
+        {
+            Directory.CreateDirectory(mainGame);
+            Directory.CreateDirectory(game);
+            File.WriteAllText(Path.Combine(game, SteamLocator.GameExeName), "");
+            File.WriteAllText(Path.Combine(steam, "steamapps", "libraryfolders.vdf"), $$"""
+                "libraryfolders"
+                {
+                    "0" { "path" "{{steam}}" }
+                    "1" { "path" "{{lib}}" }
+                }
+                """);
+            Assert.False(SteamLocator.IsValheimDir(mainGame));
+            Assert.Equal(game, SteamLocator.FindValheim());
+        }
+        // The window tests that follow must still see a home without Steam.
+        finally
+        {
+            Directory.Delete(steam, true);
+            Directory.Delete(lib, true);
+        }
     }
 }

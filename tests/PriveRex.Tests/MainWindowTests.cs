@@ -1,10 +1,10 @@
 using System.Reflection;
 using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Headless;
+using Avalonia.Controls.Documents;
 using Avalonia.Headless.XUnit;
-using Avalonia.Input;
 using PriveRex.Linux;
+using Page = PriveRex.Linux.Page;
 
 namespace PriveRex.Tests;
 
@@ -12,6 +12,8 @@ namespace PriveRex.Tests;
 [Collection("Site")]
 public class MainWindowTests
 {
+    const BindingFlags Flags = BindingFlags.NonPublic | BindingFlags.Instance;
+
     [AvaloniaFact]
     public void PagesOpenAndReturnAndPrimaryFollowsState()
     {
@@ -24,14 +26,7 @@ public class MainWindowTests
             Assert.Equal("Установить лаунчер", Label());
             Assert.Contains("active", w.Primary.Classes);
 
-            void Tap(Control c)
-            {
-                w.UpdateLayout();
-                Assert.True(c.IsEffectivelyVisible);
-                var p = c.TranslatePoint(new Point(c.Bounds.Width / 2, c.Bounds.Height / 2), w)!.Value;
-                w.MouseDown(p, MouseButton.Left);
-                w.MouseUp(p, MouseButton.Left);
-            }
+            void Tap(Control c) => TestEnv.Tap(w, c);
             void Shows(Panel page)
             {
                 var pages = new Panel[] { w.SettingsPage, w.ModsPage, w.NewsPage, w.FeedbackPage, w.ThanksPage, w.ConfirmPage };
@@ -56,7 +51,7 @@ public class MainWindowTests
             Shows(w.MainPage);
             Assert.False(w.BackLink.IsVisible);
 
-            var setState = typeof(MainWindow).GetMethod("SetState", BindingFlags.NonPublic | BindingFlags.Instance)!;
+            var setState = typeof(MainWindow).GetMethod("SetState", Flags)!;
             setState.Invoke(w, [UiState.Play]);
             Assert.Equal("Играть", Label());
             setState.Invoke(w, [UiState.Update]);
@@ -69,5 +64,73 @@ public class MainWindowTests
             Assert.DoesNotContain("active", w.Primary.Classes);
         }
         finally { w.Close(); }
+    }
+
+    [AvaloniaFact]
+    public void PingLineShowsTheAverageTierWhileTheGameRuns()
+    {
+        var w = new MainWindow(false);
+        w.Show();
+        try
+        {
+            var recent = (Queue<int>)typeof(MainWindow).GetField("_pingRecent", Flags)!.GetValue(w)!;
+            void Set(UiState s) => typeof(MainWindow).GetMethod("SetState", Flags)!.Invoke(w, [s]);
+            void Open(Page p) => typeof(MainWindow).GetMethod("SetPage", Flags)!.Invoke(w, [p]);
+            string Line() => string.Concat(w.PingLine.Inlines!.OfType<Run>().Select(r => r.Text));
+            // As PollPingAsync keeps them: the last three successful measurements.
+            void Measured(params int[] ms)
+            {
+                recent.Clear();
+                foreach (var m in ms) recent.Enqueue(m);
+            }
+
+            Measured(10, 20, 31);
+            Set(UiState.Play);
+            Assert.False(w.PingLine.IsVisible);
+            Set(UiState.GameRunning);
+            Assert.True(w.PingLine.IsVisible);
+            Assert.Equal(L.F("ping", 20) + " " + L.T("pingGood"), Line());
+            Open(Page.Settings);
+            Assert.False(w.PingLine.IsVisible);
+            Open(Page.Main);
+            Assert.True(w.PingLine.IsVisible);
+
+            foreach (var (ms, tier) in new[] { (19, "pingGreat"), (20, "pingGood"), (40, "pingOk"), (90, "pingBad") })
+            {
+                Measured(ms);
+                Set(UiState.GameRunning);
+                Assert.Equal(L.F("ping", ms) + " " + L.T(tier), Line());
+            }
+        }
+        finally { w.Close(); }
+    }
+
+    [AvaloniaFact]
+    public void LinksOpenTheSiteStatsAndLauncherFolder()
+    {
+        var bin = Directory.CreateTempSubdirectory("priverex-open").FullName;
+        string log = Path.Combine(bin, "opened.log"), path = Environment.GetEnvironmentVariable("PATH")!;
+        File.WriteAllText(Path.Combine(bin, "xdg-open"), $"#!/bin/sh\necho \"$1\" >> '{log}'\n");
+        Updater.MakeExecutable(Path.Combine(bin, "xdg-open"));
+        Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
+        var w = new MainWindow(false);
+        w.Show();
+        try
+        {
+            TestEnv.Tap(w, w.SiteLink);
+            TestEnv.Tap(w, w.StatsLink);
+            TestEnv.Tap(w, w.SettingsLink);
+            TestEnv.Tap(w, w.OpenFolderButton);
+            string[] want = [Endpoints.Site + "/", Endpoints.Site + "/stats/me", Platform.AppDir()];
+            for (int i = 0; i < 50 && !(File.Exists(log) && File.ReadAllLines(log).Length >= 3); i++) Thread.Sleep(100);
+            // Each opener runs detached, so the lines may land in any order.
+            Assert.Equal(want.Order(), File.ReadAllLines(log).Order());
+        }
+        finally
+        {
+            w.Close();
+            Environment.SetEnvironmentVariable("PATH", path);
+            Directory.Delete(bin, true);
+        }
     }
 }

@@ -2,7 +2,9 @@ using System.Net;
 using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using Avalonia;
+using Avalonia.Controls;
 using Avalonia.Headless;
+using Avalonia.Input;
 using PriveRex.Linux;
 
 [assembly: AvaloniaTestApplication(typeof(PriveRex.Tests.TestEnv))]
@@ -27,6 +29,16 @@ public static class TestEnv
         string dir = AppContext.BaseDirectory;
         while (!Directory.Exists(Path.Combine(dir, "stubs"))) dir = Path.GetDirectoryName(dir)!;
         return Path.Combine([dir, "stubs", .. parts]);
+    }
+
+    /// <summary>A left click in the middle of a shown control, as a player taps it.</summary>
+    public static void Tap(Window w, Control c)
+    {
+        w.UpdateLayout();
+        Assert.True(c.IsEffectivelyVisible);
+        var p = c.TranslatePoint(new Point(c.Bounds.Width / 2, c.Bounds.Height / 2), w)!.Value;
+        w.MouseDown(p, MouseButton.Left);
+        w.MouseUp(p, MouseButton.Left);
     }
 
     [ModuleInitializer]
