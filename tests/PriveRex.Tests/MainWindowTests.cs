@@ -12,8 +12,6 @@ namespace PriveRex.Tests;
 [Collection("Site")]
 public class MainWindowTests
 {
-    const BindingFlags Flags = BindingFlags.NonPublic | BindingFlags.Instance;
-
     [AvaloniaFact]
     public void PagesOpenAndReturnAndPrimaryFollowsState()
     {
@@ -51,15 +49,15 @@ public class MainWindowTests
             Shows(w.MainPage);
             Assert.False(w.BackLink.IsVisible);
 
-            var setState = typeof(MainWindow).GetMethod("SetState", Flags)!;
-            setState.Invoke(w, [UiState.Play]);
+            void SetState(UiState s) => TestEnv.Call(w, "SetState", s);
+            SetState(UiState.Play);
             Assert.Equal("Играть", Label());
-            setState.Invoke(w, [UiState.Update]);
+            SetState(UiState.Update);
             Assert.Equal("Обновить", Label());
-            setState.Invoke(w, [UiState.Updating]);
+            SetState(UiState.Updating);
             Assert.Equal("", Label());
             Assert.DoesNotContain("active", w.Primary.Classes);
-            setState.Invoke(w, [UiState.Checking]);
+            SetState(UiState.Checking);
             Assert.Equal("Проверка…", Label());
             Assert.DoesNotContain("active", w.Primary.Classes);
         }
@@ -73,9 +71,9 @@ public class MainWindowTests
         w.Show();
         try
         {
-            var recent = (Queue<int>)typeof(MainWindow).GetField("_pingRecent", Flags)!.GetValue(w)!;
-            void Set(UiState s) => typeof(MainWindow).GetMethod("SetState", Flags)!.Invoke(w, [s]);
-            void Open(Page p) => typeof(MainWindow).GetMethod("SetPage", Flags)!.Invoke(w, [p]);
+            var recent = (Queue<int>)typeof(MainWindow).GetField("_pingRecent", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(w)!;
+            void Set(UiState s) => TestEnv.Call(w, "SetState", s);
+            void Open(Page p) => TestEnv.Call(w, "SetPage", p);
             string Line() => string.Concat(w.PingLine.Inlines!.OfType<Run>().Select(r => r.Text));
             // As PollPingAsync keeps them: the last three successful measurements.
             void Measured(params int[] ms)

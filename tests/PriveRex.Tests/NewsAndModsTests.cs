@@ -1,9 +1,6 @@
 using System.Reflection;
-using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
-using Avalonia.Input;
 using Avalonia.LogicalTree;
 using Avalonia.Threading;
 using PriveRex.Linux;
@@ -16,8 +13,7 @@ public class NewsAndModsTests
     static void Set(MainWindow w, string field, object? v) =>
         typeof(MainWindow).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(w, v);
 
-    static void Open(MainWindow w, Page p) =>
-        typeof(MainWindow).GetMethod("SetPage", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(w, [p]);
+    static void Open(MainWindow w, Page p) => TestEnv.Call(w, "SetPage", p);
 
     static T Named<T>(MainWindow w, string name) where T : Control => w.FindControl<T>(name)!;
 
@@ -80,16 +76,12 @@ public class NewsAndModsTests
         foreach (var s in new[] { "Required one", "Optional one", "Warned one", L.ModsCount(3), L.F("modsHidden", 1) })
             Assert.Contains(s, t);
         Assert.DoesNotContain("Hidden one", t);
-        w.UpdateLayout();
 
         // The switch is the Border on the right of the row holding the mod's name.
         void Tap(string name)
         {
             var row = list.Children.OfType<DockPanel>().Single(r => Texts(r).Contains(name));
-            var sw = row.Children.OfType<Border>().Single();
-            var p = sw.TranslatePoint(new Point(sw.Bounds.Width / 2, sw.Bounds.Height / 2), w)!.Value;
-            w.MouseDown(p, MouseButton.Left);
-            w.MouseUp(p, MouseButton.Left);
+            TestEnv.Tap(w, row.Children.OfType<Border>().Single());
         }
         Tap("Optional one");
         Assert.True(File.Exists(opt) && !File.Exists(opt + ".disabled"));

@@ -67,8 +67,7 @@ public class SiteTests
         try
         {
             var settings = typeof(MainWindow).GetField("_settings", BindingFlags.NonPublic | BindingFlags.Instance)!;
-            void Call(string method, object arg) =>
-                typeof(MainWindow).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(w, [arg]);
+            void Call(string method, object arg) => TestEnv.Call(w, method, arg);
             async Task Send(string text, Func<bool> done)
             {
                 w.FbInput.Text = text;

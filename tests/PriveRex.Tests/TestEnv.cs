@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Runtime.CompilerServices;
 using Avalonia;
 using Avalonia.Controls;
@@ -40,6 +41,10 @@ public static class TestEnv
         w.MouseDown(p, MouseButton.Left);
         w.MouseUp(p, MouseButton.Left);
     }
+
+    /// <summary>Calls one of the window's private methods, as its own handlers do.</summary>
+    public static object? Call(MainWindow w, string method, params object[] args) =>
+        typeof(MainWindow).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(w, args);
 
     [ModuleInitializer]
     public static void Init()
