@@ -118,8 +118,9 @@ public static class Installer
     public static void Uninstall(bool fromLauncher)
     {
         if (fromLauncher) SingleInstance.ReleaseAndDelete();
-        File.Delete(DesktopPath);
-        File.Delete(IconPath);
+        // File.Delete throws when the folder is missing, as it is for a copy that was never installed.
+        if (File.Exists(DesktopPath)) File.Delete(DesktopPath);
+        if (File.Exists(IconPath)) File.Delete(IconPath);
         foreach (string dir in new[] { Platform.AppDir(), Platform.CacheDir() })
             if (Directory.Exists(dir)) Directory.Delete(dir, true);
     }

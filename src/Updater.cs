@@ -317,9 +317,14 @@ public class Updater
         await using var src = await resp.Content.ReadAsStreamAsync(ct);
         // File.Create truncates any leftover partial file from an earlier attempt.
         await using var dst = File.Create(dest);
+        // The client's timeout ends with the headers, so a body that stops coming for 30 s ends the
+        // download instead of leaving it waiting for ever.
+        using var stalled = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        stalled.CancelAfter(TimeSpan.FromSeconds(30));
         int n;
-        while ((n = await src.ReadAsync(buf, ct)) > 0)
+        while ((n = await src.ReadAsync(buf, stalled.Token)) > 0)
         {
+            stalled.CancelAfter(TimeSpan.FromSeconds(30));
             onBytes(n);
             await dst.WriteAsync(buf.AsMemory(0, n), ct);
         }

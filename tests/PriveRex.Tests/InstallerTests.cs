@@ -48,6 +48,13 @@ public class InstallerTests
     {
         try
         {
+            // A copy that was never installed removes its cache where no menu or icon folder exists.
+            foreach (var d in new[] { Path.GetDirectoryName(Desktop)!, Path.Combine(TestEnv.Home, ".local", "share", "icons") })
+                if (Directory.Exists(d)) Directory.Delete(d, true);
+            Directory.CreateDirectory(Platform.CacheDir());
+            Installer.Uninstall(false);
+            Assert.False(Directory.Exists(Platform.CacheDir()));
+
             var ex = Assert.ThrowsAny<Exception>(() => Installer.Install([1]));
             Assert.Contains("AppImage", ex.Message);
             Assert.False(Installer.IsInstalled);

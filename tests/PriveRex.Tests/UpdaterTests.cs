@@ -12,6 +12,7 @@ public sealed class UpdaterTests : IDisposable
     private readonly Dictionary<string, byte[]> _served = new();
     private readonly HttpListener _http = new();
     private readonly string _base;
+    private string? _stalled;
 
     public UpdaterTests()
     {
@@ -27,6 +28,13 @@ public sealed class UpdaterTests : IDisposable
             {
                 var ctx = await _http.GetContextAsync();
                 var key = ctx.Request.Url!.AbsolutePath.TrimStart('/').Replace("files/", "");
+                if (key == _stalled)
+                {
+                    // One byte of the promised body, then nothing: the connection stays open.
+                    ctx.Response.ContentLength64 = _served[key].Length;
+                    await ctx.Response.OutputStream.WriteAsync(_served[key].AsMemory(0, 1));
+                    continue;
+                }
                 if (_served.TryGetValue(key, out var body)) await ctx.Response.OutputStream.WriteAsync(body);
                 else ctx.Response.StatusCode = 404;
                 ctx.Response.Close();
@@ -89,7 +97,7 @@ public sealed class UpdaterTests : IDisposable
     }
 
     [Fact]
-    public async Task RefusesAWrongHashAndAnOversizedBody()
+    public async Task RefusesAWrongHashAnOversizedBodyAndAStalledOne()
     {
         var updater = new Updater(Game, Profile);
         var good = Serve("profile/a.dll", "aaaa");
@@ -100,6 +108,12 @@ public sealed class UpdaterTests : IDisposable
         _served[good.Sha256] = Encoding.UTF8.GetBytes(new string('a', 100_000));
         ex = await Assert.ThrowsAsync<Exception>(async () => await updater.Apply(await updater.Plan(m)));
         Assert.Contains("больше ожидаемого", ex.Message);
+        _served[good.Sha256] = Encoding.UTF8.GetBytes("aaaa");
+        _stalled = good.Sha256;
+        // A body that stops coming ends the download (shown as offline) well before a minute.
+        var plan = await updater.Plan(m);
+        Assert.IsType<TaskCanceledException>(
+            await Record.ExceptionAsync(() => updater.Apply(plan).WaitAsync(TimeSpan.FromSeconds(60))));
         Assert.False(File.Exists(Path.Combine(Profile, "a.dll")));
         Assert.False((await updater.Plan(m)).UpToDate);
     }
