@@ -309,6 +309,8 @@ public class Updater
         }
     }
 
+    private static readonly TimeSpan StallTimeout = TimeSpan.FromSeconds(30);
+
     private static async Task Download(string url, string dest, Action<int> onBytes, CancellationToken ct)
     {
         var buf = new byte[64 * 1024];
@@ -317,14 +319,14 @@ public class Updater
         await using var src = await resp.Content.ReadAsStreamAsync(ct);
         // File.Create truncates any leftover partial file from an earlier attempt.
         await using var dst = File.Create(dest);
-        // The client's timeout ends with the headers, so a body that stops coming for 30 s ends the
-        // download instead of leaving it waiting for ever.
+        // The client's timeout ends with the headers, so a body that stops coming for StallTimeout
+        // ends the download instead of leaving it waiting for ever.
         using var stalled = CancellationTokenSource.CreateLinkedTokenSource(ct);
-        stalled.CancelAfter(TimeSpan.FromSeconds(30));
+        stalled.CancelAfter(StallTimeout);
         int n;
         while ((n = await src.ReadAsync(buf, stalled.Token)) > 0)
         {
-            stalled.CancelAfter(TimeSpan.FromSeconds(30));
+            stalled.CancelAfter(StallTimeout);
             onBytes(n);
             await dst.WriteAsync(buf.AsMemory(0, n), ct);
         }
